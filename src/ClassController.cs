@@ -659,7 +659,7 @@ internal static class ClassController
             if (p == null || p.usernameBillboardText == null || ClassManager.IsLocal(p)) continue;
             var c = ClassManager.Get(p);
             var lines = new List<string>();
-            if (Settings.ShowClassTags.Value && c != PlayerClass.None)
+            if (Settings.ShowClassTags.Value && c != PlayerClass.Aucune)
                 lines.Add($"<color=#{ClassInfo.Hex(c)}>{ClassInfo.DisplayName(c)}</color>");
             // Medics see other players' health under their names.
             if (iAmMedic) lines.Add(Overlay.HealthText(p));
