@@ -177,6 +177,8 @@ internal static class Overlay
         _menu.SetActive(open);
         // Clearing this on every open or close keeps an old refusal from showing again.
         _menuError = null;
+        // A menu opened while dead stays open; only dying with it open closes it.
+        _openedDead = open && me != null && me.isPlayerDead;
         if (me != null)
         {
             me.disableLookInput = open;
@@ -196,6 +198,7 @@ internal static class Overlay
     }
 
     private static string _menuError;
+    private static bool _openedDead;
 
     private static void TickMenu(PlayerControllerB p)
     {
@@ -204,7 +207,7 @@ internal static class Overlay
 
         // Le menu se ferme si le menu de jeu, le terminal ou le chat s'ouvre, ou si le joueur meurt.
         bool gameMenu = p.quickMenuManager != null && p.quickMenuManager.isMenuOpen;
-        if (gameMenu || p.isPlayerDead || p.isTypingChat || p.inTerminalMenu)
+        if (gameMenu || (p.isPlayerDead && !_openedDead) || p.isTypingChat || p.inTerminalMenu)
         {
             // The cursor is not relocked when the game menu or terminal took over, since they use
             // it. Chat or death does relock it.

@@ -45,6 +45,7 @@ namespace StandIn
                     p?.Scroll(rest == "down");
                     return null;
                 case "look" when p != null && !p.disableLookInput:
+                    p.gameplayCamera.transform.position = p.transform.position + Vector3.up * PlayerControllerB.EyeHeight;
                     var to = Vector(words, 1) - p.gameplayCamera.transform.position;
                     p.gameplayCamera.transform.rotation = Quaternion.LookRotation(to);
                     p.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
