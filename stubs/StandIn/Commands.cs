@@ -28,9 +28,12 @@ namespace StandIn
                 case "press":
                 case "hold":
                 case "release":
+                    // A change waits for the key's changes already queued, one frame each.
                     var key = Enum.Parse<Key>(rest, true);
-                    Keyboard.current.pending.Add((0, key, words[0] != "release"));
-                    if (words[0] == "press") Keyboard.current.pending.Add((1, key, false));
+                    var pending = Keyboard.current.pending;
+                    int after = pending.Where(e => e.key == key).Select(e => e.frames + 1).DefaultIfEmpty(0).Max();
+                    pending.Add((after, key, words[0] != "release"));
+                    if (words[0] == "press") pending.Add((after + 1, key, false));
                     return null;
                 case "click":
                     var button = Buttons().FirstOrDefault(b => Plain(b.GetComponentInChildren<TextMeshProUGUI>()?.text ?? "").StartsWith(rest, StringComparison.OrdinalIgnoreCase));

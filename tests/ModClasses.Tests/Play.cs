@@ -44,5 +44,7 @@ public sealed class Play
         return (F(1), F(2), F(3));
     }
 
+    public string Team(string name) => Line(Screen(name), "text: <size=80%><color=#FF8C33>ÉQUIPE");
+
     public string Config(string name) => File.ReadAllText(Path.Combine(Root, name, "config", "ModClasses.cfg"));
 }
