@@ -54,6 +54,7 @@ public class ClassChoiceTests
         Assert.Contains("<color=#4F8CFF>Tank</color>", play.Do("Bob chat !class tank", "run 0.6", "Bob screen"));
         Assert.Contains("tip: Classe inconnue", play.Do("Bob chat /classe pilote", "run 0.2", "Bob screen"));
         Assert.Contains("tip: Classe inconnue", play.Do("Bob chat /classroom", "run 0.2", "Bob screen"));
+        Assert.Contains("<color=#5CFF6E>Médecin</color>", play.Do("Bob chat /CLASSE Médecin", "run 0.6", "Bob screen"));
         Assert.Contains("Bob  <color=#888888>sans classe</color>", play.Do("Bob chat /classe aucune", "run 0.6", "Alice screen"));
         Assert.DoesNotContain("chat:", play.Screen("Alice"));
         Assert.Contains("chat: Bob: salut", play.Do("Bob chat salut", "run 0.2", "Alice screen"));
@@ -110,5 +111,9 @@ public class ClassChoiceTests
         Assert.Contains("MaxPerClass = 3", play.Config("Bob"));
         Assert.Contains("| 0/1", play.Do("Bob press M", "run 0.2", "Bob screen"));
         Assert.Contains("| 0/2", play.Do("Alice set Regles MaxPerClass 2", "run 0.2", "Bob screen"));
+        // No cap: a head count, and a class held by others is never full.
+        var open = play.Do("Alice chat /classe tank", "Alice set Regles MaxPerClass 0", "run 0.6", "Bob screen");
+        Assert.Contains("| 1 joueur(s)", open);
+        Assert.DoesNotContain("PLEINE", open);
     }
 }
