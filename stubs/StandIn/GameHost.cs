@@ -56,7 +56,7 @@ namespace StandIn
 
         public static void Join(ulong clientId)
         {
-            NetworkManager.Singleton = new NetworkManager { LocalClientId = clientId };
+            NetworkManager.Singleton = new NetworkManager();
             NM.ConnectedClientsIds.Add(clientId);
             Send(NetworkManager.ServerClientId, "__hello", w => w.Write(_player));
         }

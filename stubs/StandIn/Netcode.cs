@@ -21,7 +21,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; internal set; }
 
         public bool IsServer { get; internal set; }
-        public ulong LocalClientId { get; internal set; }
         public readonly List<ulong> ConnectedClientsIds = new();
         public CustomMessagingManager CustomMessagingManager { get; } = new();
     }
