@@ -309,8 +309,9 @@ internal static class ClassController
     {
         if (_dashTimeLeft > 0f)
         {
-            _dashTimeLeft -= Time.deltaTime;
-            if (p.thisController.enabled) p.thisController.Move(_dashDir * 22f * Time.deltaTime);
+            var step = Mathf.Min(_dashTimeLeft, Time.deltaTime);
+            _dashTimeLeft -= step;
+            if (p.thisController.enabled) p.thisController.Move(_dashDir * 22f * step);
         }
 
         _sprintDuration = p.isSprinting ? _sprintDuration + Time.deltaTime : 0f;
@@ -456,7 +457,7 @@ internal static class ClassController
         var isSmallTrap = isMine || (_hackTarget is TerminalAccessibleObject tao && !tao.isBigDoor);
         // Uses the same ranges as target selection, plus 1 m of slack before the hack is
         // cancelled.
-        var maxRange = isSmallTrap ? Settings.TechTrapRange.Value : Settings.TechDoorRange.Value + 2f;
+        var maxRange = isSmallTrap ? Settings.TechTrapRange.Value : Settings.TechDoorRange.Value + (_hackTarget is DoorLock ? 0f : 2f);
         if (Vector3.Distance(p.gameplayCamera.transform.position, _hackTarget.transform.position) > maxRange + 1f)
         {
             _hackTarget = null;

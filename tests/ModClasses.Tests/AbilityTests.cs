@@ -33,7 +33,7 @@ public class AbilityTests
         var play = new Play();
         play.Do("Alice chat /classe speedrunner", "run 0.6", "Alice look -3 1.6 10", "Alice press F", "run 0.5");
         var screen = play.Screen("Alice");
-        Assert.InRange(play.Position("Alice", "Alice").z, 4f, 5.2f);
+        Assert.InRange(play.Position("Alice", "Alice").z, 4.35f, 4.45f);
         Assert.Contains("stamina: 7", screen);
         Assert.Contains("Dash : 8s", screen);
         Assert.Contains("Pas encore prêt", play.Do("Alice press F", "run 0.1", "Alice screen"));

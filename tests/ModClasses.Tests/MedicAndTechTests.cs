@@ -95,7 +95,7 @@ public class MedicAndTechTests
         Assert.Contains("bar: 2", hacking);
         play.Do("Alice release F", "run 0.1");
         Assert.Contains("porte at (0.0, 1.0, 2.0): locked", play.World("Alice"));
-        play.Do("Alice hold F", "run 0.5", "Alice goto 0 0 -10", "run 0.1");
+        play.Do("Alice hold F", "run 0.5", "Alice goto 0 0 -3", "run 0.1");
         Assert.Contains("Trop loin, piratage annulé.", play.Screen("Alice"));
         play.Do("Alice release F", "Alice goto 0 0 0", "run 0.1", "Alice hold F", "run 4.2", "Alice release F", "run 0.1");
         Assert.Contains("porte at (0.0, 1.0, 2.0): unlocked", play.World("Alice"));
