@@ -247,6 +247,9 @@ internal static class ClassController
 
     private static int _revivesUsedLocal;
 
+    /// <summary>The host refused the revive for the moment, so it is not one of the day's.</summary>
+    public static void OnReviveRefused() => _revivesUsedLocal = Mathf.Max(0, _revivesUsedLocal - 1);
+
     private static void TryRevive(PlayerControllerB p, RagdollGrabbableObject body)
     {
         var dead = body.ragdoll.playerScript;
@@ -254,8 +257,8 @@ internal static class ClassController
         if (!p.isInHangarShipRoom) { Tip("Réanimation", "Ramène le corps dans le vaisseau."); return; }
         if (!dead.isPlayerDead) { Tip("Réanimation", "Ce joueur n'est pas mort."); return; }
         if (_revivesUsedLocal >= Settings.RevivesPerDay.Value) { Tip("Réanimation", "Plus de réanimation disponible aujourd'hui."); return; }
-        // Counted locally when the request is sent. The body is dropped first and the revive point
-        // is 0.8 m ahead.
+        // Counted locally when the request is sent, and given back if the host refuses it for the
+        // moment. The body is dropped first and the revive point is 0.8 m ahead.
         _revivesUsedLocal++;
         p.DiscardHeldObject();
         Net.RequestRevive((int)dead.playerClientId, p.transform.position + p.transform.forward * 0.8f);

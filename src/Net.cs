@@ -345,6 +345,7 @@ internal static class Net
 
     private static void ShowDenial(Denial reason)
     {
+        if (reason == Denial.CannotRevive) ClassController.OnReviveRefused();
         string msg = reason switch
         {
             Denial.ClassFull => "Cette classe est déjà prise (limite de l'hôte).",

@@ -52,9 +52,11 @@ public class MedicAndTechTests
 
         play.Do($"{dead} goto 0 0 2", $"{dead} hurt 100", "run 0.3", $"{medic} look 0 0 2", $"{medic} press E", "run 0.4");
         Assert.Contains("Plus de réanimation disponible aujourd'hui.", play.Do($"{medic} press F", "run 0.2", $"{medic} screen"));
-        // A new day gives the revive back, but in orbit the host refuses it.
+        // A new day gives the revive back; in orbit the host refuses it, which costs none.
         play.Do("orbit", "run 0.2", "land", "run 0.2", "orbit", "run 0.2");
-        Assert.Contains("tip: Impossible | Réanimation impossible maintenant.", play.Do($"{medic} press F", "run 0.3", $"{medic} screen"));
+        var refused = play.Do($"{medic} press F", "run 0.3", $"{medic} screen");
+        Assert.Contains("tip: Impossible | Réanimation impossible maintenant.", refused);
+        Assert.Contains("Réanimations : 1", refused);
         play.Do("Alice set Medecin RevivesPerDay 0", $"{medic} look 0 0 0.3", $"{medic} press E", "run 0.4");
         Assert.Contains("Désactivée par l'hôte.", play.Do($"{medic} press F", "run 0.2", $"{medic} screen"));
     }
