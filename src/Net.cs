@@ -90,14 +90,10 @@ internal static class Net
         // dropped, not queued.
         if (LocalIndex < 0)
             return;
-        // Requester 0 is the host's own client id, so a denial here is shown locally by Deny
+        // The host requests as its own client id, so a denial here is shown locally by Deny
         // instead of being sent.
-        if (IsServer) ServerSetClass(LocalIndex, c, 0);
-        else SendToServer(MsgSetClass, 8, w =>
-        {
-            int v = (int)c;
-            w.WriteValueSafe(v);
-        });
+        if (IsServer) ServerSetClass(LocalIndex, c, NetworkManager.ServerClientId);
+        else SendToServer(MsgSetClass, 8, w => w.WriteValueSafe((int)c));
     }
 
     public static void RequestSync()
@@ -117,7 +113,7 @@ internal static class Net
     {
         if (LocalIndex < 0)
             return;
-        if (IsServer) ServerRevive(LocalIndex, targetIndex, position, 0);
+        if (IsServer) ServerRevive(LocalIndex, targetIndex, position, NetworkManager.ServerClientId);
         else SendToServer(MsgRevive, 32, w =>
         {
             w.WriteValueSafe(targetIndex);
@@ -218,8 +214,7 @@ internal static class Net
         SendToAllClients(MsgClass, 16, w =>
         {
             w.WriteValueSafe(playerIndex);
-            int v = (int)c;
-            w.WriteValueSafe(v);
+            w.WriteValueSafe((int)c);
         });
     }
 
@@ -337,9 +332,8 @@ internal static class Net
 
     private static void Deny(ulong clientId, Denial reason)
     {
-        // 0 is the host's client id here: host requests pass 0 from RequestClass and
-        // RequestRevive.
-        if (clientId == 0) ShowDenial(reason);   // host requesting for itself
+        // Host requests pass the host's own client id from RequestClass and RequestRevive.
+        if (clientId == NetworkManager.ServerClientId) ShowDenial(reason);   // host requesting for itself
         else SendTo(clientId, MsgDenied, 8, w => w.WriteValueSafe((int)reason));
     }
 
@@ -362,13 +356,9 @@ internal static class Net
     /// </summary>
     private static void SendConfig(ulong clientId) => SendTo(clientId, MsgConfig, 8 + Settings.All.Count * 4, w =>
     {
-        int n = Settings.All.Count;
-        w.WriteValueSafe(n);
+        w.WriteValueSafe(Settings.All.Count);
         foreach (ISynced s in Settings.All)
-        {
-            float f = s.Local;   // the host's own value
-            w.WriteValueSafe(f);
-        }
+            w.WriteValueSafe(s.Local);   // the host's own value
     });
 
     // ── Message receivers ─────────────────────────────────────────────────────────────────────
