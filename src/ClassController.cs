@@ -437,10 +437,10 @@ internal static class ClassController
         Component? target =
             Closest(Object.FindObjectsOfType<DoorLock>(), d => d.isLocked && !d.isPickingLock, cam, range, 0.2f) ??
             Closest(Object.FindObjectsOfType<TerminalAccessibleObject>(), t => t.isBigDoor, cam, range + 2f, 0.2f) ??
-            (Component?)Closest(Object.FindObjectsOfType<Landmine>(), m => m.mineActivated, cam, Settings.TechTrapRange.Value, HoldThreshold) ??
+            Closest(Object.FindObjectsOfType<Landmine>(), m => m.mineActivated, cam, Settings.TechTrapRange.Value, 0.8f) ??
             (Component?)Closest(Object.FindObjectsOfType<TerminalAccessibleObject>(),
                 t => !t.isBigDoor && !t.inCooldown && t.GetComponentInChildren<Landmine>() == null && t.GetComponentInParent<Landmine>() == null,
-                cam, Settings.TechTrapRange.Value, HoldThreshold);
+                cam, Settings.TechTrapRange.Value, 0.8f);
 
         if (target == null)
         {
