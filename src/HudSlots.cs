@@ -71,8 +71,8 @@ namespace ModClasses
                 System.Array.Copy(_origIcons, icons, original);
 
                 // Sprite d'un cadre non sélectionné, pour que les slots ajoutés s'affichent comme libres.
-                var ps = ClassManager.LocalPlayer;
-                int currentSlot = ps != null ? ps.currentItemSlot : 0;
+                var player = ClassManager.LocalPlayer;
+                int currentSlot = player != null ? player.currentItemSlot : 0;
                 // Example: with 4 original frames and slot 1 selected, slot 2's sprite is used.
                 var template = _origFrames[(currentSlot + 1) % original].sprite;
 

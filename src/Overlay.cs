@@ -98,13 +98,13 @@ internal static class Overlay
             if (p == null || (!p.isPlayerControlled && !p.isPlayerDead))
                 continue;
             PlayerClass cls = ClassManager.Get(p);
-            string cls_t = cls == PlayerClass.Aucune
+            string classText = cls == PlayerClass.Aucune
                 ? "<color=#888888>sans classe</color>"
                 : "<color=#" + ClassInfo.Hex(cls) + ">" + ClassInfo.DisplayName(cls) + "</color>";
             string name = p.isPlayerDead ? "<color=#777777><s>" + p.playerUsername + "</s></color>" : p.playerUsername;
             if (ClassManager.IsLocal(p))
                 name = "<b>" + name + "</b>";
-            sb.Append(name).Append("  ").Append(cls_t);
+            sb.Append(name).Append("  ").Append(classText);
             if (seesHealth)
                 sb.Append("  ").Append(HealthText(p));
             sb.Append('\n');
